@@ -1,0 +1,11 @@
+#!/bin/bash
+# Builds everything and runs the tests, with the SQL Server stand-in running (start.sh).
+set -e
+cd "$(dirname "$0")"
+gcc -shared -fPIC -O2 -Wall -o stubs/winapi/libwinapi.so stubs/winapi/winapi.c
+dotnet build CopyProject.slnx -nologo -v q
+./start.sh --server
+RUNNER=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+RUN="ip netns exec copyproject env MONO_IOMAP=all COMPUTERNAME=$(hostname)"
+[ -z "$DISPLAY" ] && RUN="$RUN xvfb-run -a"
+$RUN mono "$RUNNER" tests/bin/Debug/net48/CopyProject_CS.Tests.dll -parallel none -noshadow "$@"
