@@ -8,4 +8,4 @@ dotnet build CopyProject.slnx -nologo -v q
 RUNNER=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 RUN="ip netns exec copyproject env MONO_IOMAP=all COMPUTERNAME=$(hostname)"
 [ -z "$DISPLAY" ] && RUN="$RUN xvfb-run -a"
-$RUN mono "$RUNNER" tests/bin/Debug/net48/CopyProject_CS.Tests.dll -parallel none -noshadow "$@"
+$RUN mono "$RUNNER" tests/bin/Debug/net48/CopyProject_CS.Tests.dll -parallel none -noshadow -noappdomain "$@"

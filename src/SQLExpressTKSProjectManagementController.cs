@@ -279,11 +279,10 @@ namespace CopyProject_CS
 
         public void CheckIfDestinationSQLExpressRunning(ref Dictionary<string, ErrorReport> set)
         {
-            if (srcComputerName_SqlExpServer.ToLower() == m_form.dstComputerName_SqlExpServer.ToLower())
+            if (srcComputerName_SqlExpServer.ToLower() == m_form.dstComputerName_SqlExpServer.ToLower() && set.ContainsKey("srcSqlExpressRunning"))
             {
-                // When the source and destination are the same server, the source result is
-                // reused. This requires CheckIfSourceSQLExpressRunning to have filled
-                // "srcSqlExpressRunning" first.
+                // When the source and destination are the same server and the source was
+                // checked, the source result is reused.
                 set["dstSqlExpressRunning"] = set["srcSqlExpressRunning"];
             }
             else if (DatabaseAccessor.CheckSqlExpressServerRunning(m_form.dstComputerName_SqlExpServer))
@@ -801,7 +800,7 @@ namespace CopyProject_CS
                             //Check Source Database Exists
                             CheckIfSourceDatabaseExists(ref list);
                         }
-                        if (!list["SourceDBExists"].result)
+                        if (!list["srcSqlExpressRunning"].result || !list["SourceDBExists"].result)
                             return;
 
                         //Check if a TKS Project is using
@@ -821,7 +820,7 @@ namespace CopyProject_CS
                             //Check Source Database Exists
                             CheckIfSourceDatabaseExists(ref list);
                         }
-                        if (!list["SourceDBExists"].result)
+                        if (!list["srcSqlExpressRunning"].result || !list["SourceDBExists"].result)
                             return;
 
                         //Check if a TKS Project is using
@@ -846,7 +845,7 @@ namespace CopyProject_CS
                             //Check Source Database Exists
                             CheckIfSourceDatabaseExists(ref list);
                         }
-                        if (!list["SourceDBExists"].result)
+                        if (!list["srcSqlExpressRunning"].result || !list["SourceDBExists"].result)
                             return;
 
                         //Check if a TKS Project is using
@@ -935,7 +934,7 @@ namespace CopyProject_CS
                             //Check Source Database Exists
                             CheckIfSourceDatabaseExists(ref list);
                         }
-                        if (!list["SourceDBExists"].result)
+                        if (!list["srcSqlExpressRunning"].result || !list["SourceDBExists"].result)
                             return;
                     }
                     //Check if a TKS Project is using
@@ -1354,8 +1353,8 @@ namespace CopyProject_CS
                     {
                         // The backup and databaseinfo files are removed before the rename. After a
                         // successful attach they are no longer needed.
-                        FileSystemAccessor.DeleteFile(dstTKSProjectDirectory + srcDatabaseName + ".bak", true);
-                        FileSystemAccessor.DeleteFile(dstTKSProjectDirectory + "databaseinfo.xml", true);
+                        FileSystemAccessor.DeleteFile(srcTKSProjectDirectory + srcDatabaseName + ".bak", true);
+                        FileSystemAccessor.DeleteFile(srcTKSProjectDirectory + "databaseinfo.xml", true);
 
                         FileSystemAccessor.RenameDirectory(srcTKSProjectDirectory, dstTKSProjectDirectory);
                     }

@@ -81,7 +81,8 @@ namespace CopyProject_CS.Tests
 					return text;
 				Thread.Sleep(100);
 			}
-			throw new TimeoutException("No window titled " + title);
+			throw new TimeoutException("No window titled " + title + "; open: " + Run(() => string.Join(", ",
+				Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.Text + " (" + string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)) + ")"))));
 		}
 
 		public static bool IsOpen(string title)
@@ -209,18 +210,18 @@ namespace CopyProject_CS.Tests
 		/// </summary>
 		public Project(string name, bool autoSse = false, int extraFiles = 3)
 		{
-			Name = name;
-			Database = name + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
-			Folder = Dir("src-" + Database) + name + "/";
+			Name = name + Guid.NewGuid().ToString("N").Substring(0, 6);
+			Database = Name + "_db";
+			Folder = Dir("src-" + Name) + Name + "/";
 			Directory.CreateDirectory(Folder + "Sub");
-			File.WriteAllText(Folder + name + ".tks", "project " + name);
-			File.WriteAllText(Folder + name + ".xml", "<TKSProjConfig><Connect_84>" + Server.Computer + @"\SMTKingdom</Connect_84><Database_84>" + Database + "</Database_84></TKSProjConfig>");
+			File.WriteAllText(Folder + Name + ".tks", "project " + Name);
+			File.WriteAllText(Folder + Name + ".xml", "<TKSProjConfig><Connect_84>" + Server.Computer + @"\SMTKingdom</Connect_84><Database_84>" + Database + "</Database_84></TKSProjConfig>");
 			for (int i = 0; i < extraFiles; i++)
-				File.WriteAllText(Folder + (i % 2 == 0 ? "" : "Sub/") + "file" + i + ".dat", "data " + i + " of " + name);
+				File.WriteAllText(Folder + (i % 2 == 0 ? "" : "Sub/") + "file" + i + ".dat", "data " + i + " of " + Name);
 			if (autoSse)
 			{
-				File.WriteAllBytes(Folder + name + ".mdf", new byte[20000]);
-				File.WriteAllBytes(Folder + name + "_log.ldf", new byte[9000]);
+				File.WriteAllBytes(Folder + Name + ".mdf", new byte[20000]);
+				File.WriteAllBytes(Folder + Name + "_log.ldf", new byte[9000]);
 			}
 			else
 			{
@@ -234,6 +235,16 @@ namespace CopyProject_CS.Tests
 		/// <summary>
 		/// A new folder under the tests' root, with a trailing slash.
 		/// </summary>
+		/// <summary>
+		/// The database a project's .xml names.
+		/// </summary>
+		public static string DatabaseOf(string xmlFile)
+		{
+			string xml = File.ReadAllText(xmlFile);
+			int start = xml.IndexOf("<Database_84>") + 13;
+			return xml.Substring(start, xml.IndexOf("</Database_84>") - start);
+		}
+
 		public static string Dir(string name)
 		{
 			Directory.CreateDirectory(Root + name);
