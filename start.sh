@@ -2,19 +2,20 @@
 # Starts the SQL Server stand-in (if it isn't running) and the tool, as the host application does.
 # Both run in the network namespace "copyproject", where this machine's name resolves to the
 # loopback address, as the tool and SqlClient expect of a local SQL Server.
-# ./start.sh --server only makes sure the stand-in runs.
+# ./start.sh --server only makes sure the stand-in runs. COPYPROJECT_NETNS and SQLEXPRESS_DATA
+# name another namespace and data folder (the tests use their own).
 set -e
 cd "$(dirname "$0")"
-NETNS=copyproject
+NETNS=${COPYPROJECT_NETNS:-copyproject}
 DATA=${SQLEXPRESS_DATA:-$PWD/data/sqlexpress}
 if ! ip netns list | grep -qw "$NETNS"; then
 	ip netns add "$NETNS"
 	ip netns exec "$NETNS" ip link set lo up
 fi
-if ! pgrep -f "SqlExpress.exe" >/dev/null; then
+if ! pgrep -f "SqlExpress.exe $DATA" >/dev/null; then
 	mkdir -p data "$DATA"
-	ip netns exec "$NETNS" nohup mono stubs/SqlExpress/bin/Debug/net48/SqlExpress.exe "$DATA" >data/sqlexpress.log 2>&1 &
-	for i in $(seq 50); do grep -q listening data/sqlexpress.log 2>/dev/null && break; sleep 0.2; done
+	ip netns exec "$NETNS" nohup mono stubs/SqlExpress/bin/Debug/net48/SqlExpress.exe "$DATA" >"$DATA.log" 2>&1 &
+	for i in $(seq 50); do grep -q listening "$DATA.log" 2>/dev/null && break; sleep 0.2; done
 fi
 [ "$1" = "--server" ] && exit 0
 
