@@ -213,9 +213,9 @@ namespace SqlExpress
 				WriteRows(w, result);
 				Done(w, 0xFD, result.Columns != null ? DoneCount : (ushort)0, result.Rows.Count);
 			}
-			catch (SqlError e)
+			catch (Exception e)
 			{
-				Error(w, e.Number, e.Message);
+				Error(w, e is SqlError ? ((SqlError)e).Number : 3013, e.Message);
 				Done(w, 0xFD, DoneError, 0);
 			}
 		}
@@ -252,9 +252,9 @@ namespace SqlExpress
 				w.Write(0);
 				Done(w, 0xFE, 0, 0);
 			}
-			catch (SqlError e)
+			catch (Exception e)
 			{
-				Error(w, e.Number, e.Message);
+				Error(w, e is SqlError ? ((SqlError)e).Number : 3013, e.Message);
 				Done(w, 0xFE, DoneError, 0);
 			}
 		}
