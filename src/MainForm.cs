@@ -250,14 +250,14 @@ namespace CopyProject_CS
 			{
 				controller.CheckAvailability(source, projectName, destination, checkType, ref report);
 
+				bool stop = false;
 				foreach (KeyValuePair<string, ErrorReport> check in report)
 				{
 					if (check.Value.result)
 						continue;
 					if (check.Key == "AvailableFreeDisk")
 					{
-						if (MessageBox.Show(this, check.Value.comments + "\n\nContinue?", "Warning", MessageBoxButtons.YesNo) == DialogResult.Yes)
-							continue;
+						stop |= MessageBox.Show(this, check.Value.comments + "\n\nContinue?", "Warning", MessageBoxButtons.YesNo) != DialogResult.Yes;
 					}
 					else if (check.Key == "NoIdenticalFolder" && (op == SQLExpressTKSProjectManagementController.OperationType.PROJECT_RESTORE
 						|| op == SQLExpressTKSProjectManagementController.OperationType.PROJECT_ATTACH))
@@ -265,12 +265,15 @@ namespace CopyProject_CS
 						// Restore and attach go on under a new folder name.
 						FileSystemAccessor.SetFolderName(controller.DestinationFolderName, ref folderName, op);
 						MessageBox.Show(this, check.Value.comments + " " + folderName, "Warning");
-						continue;
 					}
 					else
 					{
 						MessageBox.Show(this, check.Value.comments, "Warning");
+						stop = true;
 					}
+				}
+				if (stop)
+				{
 					ActivateButtons();
 					return;
 				}

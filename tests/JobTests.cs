@@ -18,6 +18,7 @@ namespace CopyProject_CS.Tests
 		static string Run(string operation, string source, string destination = null, bool verify = false)
 		{
 			Window w = new Window();
+			Assert.True(Ui.Run(() => w.Form.Visible));
 			w.Start(operation, Project.Win(source), destination == null ? null : Project.Win(destination), verify);
 			string summary = Ui.Answer("Summary", "OK");
 			w.WaitIdle();
@@ -210,6 +211,15 @@ namespace CopyProject_CS.Tests
 
 			Assert.Equal("The source project is a SSE Project. It is already portable.", report);
 			Assert.False(Directory.Exists(dst + no.Name));
+
+			// Deleting it leaves alone a database of the name its .xml gives.
+			string files = Project.Dir("sse-db-" + no.Name);
+			File.WriteAllText(files + "d.mdf", "d");
+			File.WriteAllText(files + "l.ldf", "l");
+			Server.Attach(no.Database, files + "d.mdf", files + "l.ldf");
+			Run("Delete", no.Folder, null);
+			Assert.False(Directory.Exists(no.Folder));
+			Assert.True(Server.Has(no.Database));
 		}
 	}
 }

@@ -209,5 +209,21 @@ namespace CopyProject_CS.Tests
 				Assert.Equal("The SQL Express Server on absent-host is not running.", report["srcSqlExpressRunning"].comments);
 			}
 		}
+
+		/// <summary>
+		/// A destination server that is not this machine takes the sharing and file-system checks.
+		/// </summary>
+		[Fact]
+		public void CopyToAnotherServerChecksDestinationFileSystem()
+		{
+			Project p = new Project("Remote");
+			MainForm form = NewForm();
+			form.dstComputerName_SqlExpServer = "absent-host";
+			Dictionary<string, ErrorReport> report = new Dictionary<string, ErrorReport>();
+			new SQLExpressTKSProjectManagementController(form).CheckAvailability(Project.Win(p.Folder), p.Name, Project.Win(Project.Dir("remote-" + p.Name)),
+				SQLExpressTKSProjectManagementController.OperationType.PROJECT_COPY, ref report);
+			Assert.False(report["dstSqlExpressRunning"].result);
+			Assert.Equal("The destination disk is not using an NTSF file system.", report["IsNTFS"].comments);
+		}
 	}
 }
