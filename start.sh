@@ -12,7 +12,7 @@ if ! ip netns list | grep -qw "$NETNS"; then
 	ip netns add "$NETNS"
 	ip netns exec "$NETNS" ip link set lo up
 fi
-if ! pgrep -f "SqlExpress.exe $DATA" >/dev/null; then
+if ! ip netns pids "$NETNS" | xargs -r ps -o args= -p | grep -q SqlExpress.exe; then
 	mkdir -p data "$DATA"
 	ip netns exec "$NETNS" nohup mono stubs/SqlExpress/bin/Debug/net48/SqlExpress.exe "$DATA" >"$DATA.log" 2>&1 &
 	for i in $(seq 50); do grep -q listening "$DATA.log" 2>/dev/null && break; sleep 0.2; done
