@@ -51,7 +51,15 @@ namespace SqlExpress
 			while (true)
 			{
 				IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
-				byte[] request = browser.Receive(ref from);
+				byte[] request;
+				try
+				{
+					request = browser.Receive(ref from);
+				}
+				catch (SocketException)
+				{
+					continue;
+				}
 				if (request.Length < 1 || request[0] != 0x04)
 					continue;
 				string name = Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0');
