@@ -178,14 +178,33 @@ namespace CopyProject_CS.Tests
 			Assert.Null(Call(c, "CheckDirectorySharing", @"\dat\"));
 		}
 
+		/// <summary>
+		/// The project's size against the destination volume's real free space, in megabytes.
+		/// </summary>
 		[Fact]
-		public void FreeDiskIsTheVolumesFreeSpace()
+		public void FreeDiskComparesProjectWithVolume()
 		{
-			long free = FileSystemAccessor.CheckFreeDisk(@"\tmp\");
+			Project p = new Project("Huge");
+			using (FileStream sparse = File.Create(p.Folder + "huge.dat"))
+				sparse.SetLength(8L << 40);
+			string dst = Project.Win(Project.Dir("huge-" + p.Name));
+			Dictionary<string, ErrorReport> report = new Dictionary<string, ErrorReport>();
+			new SQLExpressTKSProjectManagementController(NewForm()).CheckAvailability(Project.Win(p.Folder), p.Name, dst,
+				SQLExpressTKSProjectManagementController.OperationType.PROJECT_MOVE, ref report);
+			Assert.False(report["AvailableFreeDisk"].result);
+			Assert.Contains("Required space 8388608", report["AvailableFreeDisk"].comments);
+
+			string comments = report["AvailableFreeDisk"].comments;
+			int at = comments.IndexOf("available space ") + 16;
+			double available = double.Parse(comments.Substring(at, comments.IndexOf("KB", at) - at), System.Globalization.CultureInfo.InvariantCulture);
 			System.Diagnostics.Process stat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("stat", "-f -c \"%f %S\" /tmp") { RedirectStandardOutput = true, UseShellExecute = false });
 			string[] blocks = stat.StandardOutput.ReadToEnd().Trim().Split(' ');
-			long expected = long.Parse(blocks[0]) * long.Parse(blocks[1]);
-			Assert.InRange(free, expected - (256L << 20), expected + (256L << 20));
+			Assert.InRange(available, long.Parse(blocks[0]) * long.Parse(blocks[1]) / 1048576.0 - 256, long.Parse(blocks[0]) * long.Parse(blocks[1]) / 1048576.0 + 256);
+
+			File.Delete(p.Folder + "huge.dat");
+			new SQLExpressTKSProjectManagementController(NewForm()).CheckAvailability(Project.Win(p.Folder), p.Name, dst,
+				SQLExpressTKSProjectManagementController.OperationType.PROJECT_MOVE, ref report);
+			Assert.True(report["AvailableFreeDisk"].result);
 		}
 
 		/// <summary>
