@@ -201,6 +201,15 @@ namespace CopyProject_CS.Tests
 			string[] blocks = stat.StandardOutput.ReadToEnd().Trim().Split(' ');
 			Assert.InRange(available, long.Parse(blocks[0]) * long.Parse(blocks[1]) / 1048576.0 - 256, long.Parse(blocks[0]) * long.Parse(blocks[1]) / 1048576.0 + 256);
 
+			// The main window asks, and No leaves everything where it was.
+			Window w = new Window();
+			w.Start("Move", Project.Win(p.Folder), dst);
+			Assert.Contains("you can ignore this warning and continue", Ui.Answer("Warning", "No"));
+			w.WaitIdle();
+			w.Close();
+			Assert.True(File.Exists(p.Folder + p.Name + ".tks"));
+			Assert.Empty(Directory.GetFileSystemEntries(Project.Dir("huge-" + p.Name)));
+
 			File.Delete(p.Folder + "huge.dat");
 			new SQLExpressTKSProjectManagementController(NewForm()).CheckAvailability(Project.Win(p.Folder), p.Name, dst,
 				SQLExpressTKSProjectManagementController.OperationType.PROJECT_MOVE, ref report);
