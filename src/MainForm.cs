@@ -36,6 +36,7 @@ namespace CopyProject_CS
 		private SQLExpressTKSProjectManagementController controller;
 		private FileCopyProgressbarForm progressForm;
 		private string sourceDirectory;
+		private SQLExpressTKSProjectManagementController.OperationType operation;
 		private bool verificationRan;
 
 		/// <summary>
@@ -97,7 +98,7 @@ namespace CopyProject_CS
 		/// </summary>
 		public void DisplaySummary()
 		{
-			SQLExpressTKSProjectManagementController.OperationType op = SelectedOperation;
+			SQLExpressTKSProjectManagementController.OperationType op = operation;
 			string text;
 			if (op == SQLExpressTKSProjectManagementController.OperationType.PROJECT_DELETE)
 				text = "Deleted the project folder " + sourceDirectory;
@@ -231,6 +232,7 @@ namespace CopyProject_CS
 			if (!source.EndsWith(@"\"))
 				source += @"\";
 			sourceDirectory = source;
+			operation = op;
 			string projectName = (string)projectListBox.SelectedItem;
 			dstComputerName_SqlExpServer = needsServer ? serverTextBox.Text.Trim() : null;
 
