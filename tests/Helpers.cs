@@ -149,9 +149,14 @@ namespace CopyProject_CS.Tests
 	{
 		public static readonly string Computer = Environment.GetEnvironmentVariable("COMPUTERNAME");
 
+		static SqlConnection Connect(string database)
+		{
+			return new SqlConnection("data source=" + Computer + @"\SMTKINGDOM;initial catalog=" + database + ";user id=sa;password=");
+		}
+
 		public static List<string[]> Query(string database, string sql, params string[] parameters)
 		{
-			using (SqlConnection c = new SqlConnection("data source=" + Computer + @"\SMTKINGDOM;initial catalog=" + database + ";user id=sa;password="))
+			using (SqlConnection c = Connect(database))
 			using (SqlCommand command = new SqlCommand(sql, c))
 			{
 				for (int i = 0; i < parameters.Length; i += 2)
@@ -178,15 +183,21 @@ namespace CopyProject_CS.Tests
 			return Query(database, "select name, physical_name from sys.database_files").Select(r => r[1]).ToArray();
 		}
 
-		public static void Attach(string database, string dataFile, string logFile)
+		/// <summary>
+		/// Writes a data and a log file for the database and attaches them.
+		/// </summary>
+		public static void Attach(string database)
 		{
-			using (SqlConnection c = new SqlConnection("data source=" + Computer + @"\SMTKINGDOM;initial catalog=master;user id=sa;password="))
+			string files = Project.Dir("server-" + database);
+			File.WriteAllText(files + database + ".mdf", "data of " + database);
+			File.WriteAllText(files + database + "_log.ldf", "log of " + database);
+			using (SqlConnection c = Connect("master"))
 			using (SqlCommand command = new SqlCommand("sp_attach_db", c))
 			{
 				command.CommandType = System.Data.CommandType.StoredProcedure;
 				command.Parameters.AddWithValue("@dbname", database);
-				command.Parameters.AddWithValue("@filename1", dataFile);
-				command.Parameters.AddWithValue("@filename2", logFile);
+				command.Parameters.AddWithValue("@filename1", files + database + ".mdf");
+				command.Parameters.AddWithValue("@filename2", files + database + "_log.ldf");
 				c.Open();
 				command.ExecuteNonQuery();
 			}
@@ -225,16 +236,10 @@ namespace CopyProject_CS.Tests
 			}
 			else
 			{
-				string files = Dir("server-" + Database);
-				File.WriteAllText(files + Database + ".mdf", "data of " + Database);
-				File.WriteAllText(files + Database + "_log.ldf", "log of " + Database);
-				Server.Attach(Database, files + Database + ".mdf", files + Database + "_log.ldf");
+				Server.Attach(Database);
 			}
 		}
 
-		/// <summary>
-		/// A new folder under the tests' root, with a trailing slash.
-		/// </summary>
 		/// <summary>
 		/// The database a project's .xml names.
 		/// </summary>
@@ -245,6 +250,9 @@ namespace CopyProject_CS.Tests
 			return xml.Substring(start, xml.IndexOf("</Database_84>") - start);
 		}
 
+		/// <summary>
+		/// A new folder under the tests' root, with a trailing slash.
+		/// </summary>
 		public static string Dir(string name)
 		{
 			Directory.CreateDirectory(Root + name);

@@ -213,10 +213,7 @@ namespace CopyProject_CS.Tests
 			Assert.False(Directory.Exists(dst + no.Name));
 
 			// Deleting it leaves alone a database of the name its .xml gives.
-			string files = Project.Dir("sse-db-" + no.Name);
-			File.WriteAllText(files + "d.mdf", "d");
-			File.WriteAllText(files + "l.ldf", "l");
-			Server.Attach(no.Database, files + "d.mdf", files + "l.ldf");
+			Server.Attach(no.Database);
 			Run("Delete", no.Folder, null);
 			Assert.False(Directory.Exists(no.Folder));
 			Assert.True(Server.Has(no.Database));

@@ -34,31 +34,23 @@ namespace CopyProject_CS.Tests
 			return form;
 		}
 
-		static void Attach(string database)
-		{
-			string files = Project.Dir("db-" + database);
-			File.WriteAllText(files + database + ".mdf", "d");
-			File.WriteAllText(files + database + "_log.ldf", "l");
-			Server.Attach(database, files + database + ".mdf", files + database + "_log.ldf");
-		}
-
 		[Fact]
 		public void DestinationDatabaseNamesAvoidLeadingDigitAndTakenNames()
 		{
 			string unique = Guid.NewGuid().ToString("N").Substring(0, 6);
 			DatabaseAccessor db = new DatabaseAccessor();
 			Assert.Equal("D9_W_" + unique + "_1", db.CreateDestinationDatabaseName(Server.Computer, "9 W-" + unique));
-			Attach("d9_w_" + unique + "_1");
+			Server.Attach("d9_w_" + unique + "_1");
 			Assert.Equal("D9_W_" + unique + "_2", db.CreateDestinationDatabaseName(Server.Computer, "9 W-" + unique));
 
 			string taken = "P" + unique;
 			string free;
 			Assert.True(db.CheckDestinationDatabase(Server.Computer, taken, out free));
 			Assert.Equal(taken, free);
-			Attach(taken);
-			Attach(taken + "_2");
-			Attach(taken.ToLower() + "_7");
-			Attach(taken + "_x");
+			Server.Attach(taken);
+			Server.Attach(taken + "_2");
+			Server.Attach(taken.ToLower() + "_7");
+			Server.Attach(taken + "_x");
 			Assert.True(db.CheckDestinationDatabase(Server.Computer, taken, out free));
 			Assert.Equal(taken + "_8", free);
 		}
