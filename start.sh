@@ -8,7 +8,7 @@ set -e
 cd "$(dirname "$0")"
 NETNS=${COPYPROJECT_NETNS:-copyproject}
 DATA=${SQLEXPRESS_DATA:-$PWD/data/sqlexpress}
-if ! ip netns list | grep -qw "$NETNS"; then
+if ! ip netns list | grep -q "^$NETNS\( \|$\)"; then
 	ip netns add "$NETNS"
 	ip netns exec "$NETNS" ip link set lo up
 fi
