@@ -149,9 +149,15 @@ namespace CopyProject_CS.Tests
 	{
 		public static readonly string Computer = Environment.GetEnvironmentVariable("COMPUTERNAME");
 
+		/// <summary>
+		/// The named instance the tool asks for, as DatabaseAccessor names it.
+		/// </summary>
+		public static readonly string Instance = (string)typeof(DatabaseAccessor)
+			.GetField("CALLEMEXSqlInstanceName", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
 		static SqlConnection Connect(string database)
 		{
-			return new SqlConnection("data source=" + Computer + @"\SMTKINGDOM;initial catalog=" + database + ";user id=sa;password=");
+			return new SqlConnection("data source=" + Computer + @"\" + Instance + ";initial catalog=" + database + ";user id=sa;password=");
 		}
 
 		public static List<string[]> Query(string database, string sql, params string[] parameters)
@@ -226,7 +232,7 @@ namespace CopyProject_CS.Tests
 			Folder = Dir("src-" + Name) + Name + "/";
 			Directory.CreateDirectory(Folder + "Sub");
 			File.WriteAllText(Folder + Name + ".tks", "project " + Name);
-			File.WriteAllText(Folder + Name + ".xml", "<TKSProjConfig><Connect_84>" + Server.Computer + @"\SMTKingdom</Connect_84><Database_84>" + Database + "</Database_84></TKSProjConfig>");
+			File.WriteAllText(Folder + Name + ".xml", "<TKSProjConfig><Connect_84>" + Server.Computer + @"\" + Server.Instance + "</Connect_84><Database_84>" + Database + "</Database_84></TKSProjConfig>");
 			for (int i = 0; i < extraFiles; i++)
 				File.WriteAllText(Folder + (i % 2 == 0 ? "" : "Sub/") + "file" + i + ".dat", "data " + i + " of " + Name);
 			if (autoSse)

@@ -59,12 +59,12 @@ namespace CopyProject_CS.Tests
 		public void ProjectFileNewestVersionWins()
 		{
 			string dir = Project.Dir("versions");
-			File.WriteAllText(dir + "V.xml", "<TKSProjConfig><Connect_74>A\\SMTKingdom</Connect_74><Database_74>Old</Database_74>" +
-				"<Connect_83>B\\SMTKingdom</Connect_83><Database_83>New</Database_83><Database_84>Half</Database_84></TKSProjConfig>");
+			File.WriteAllText(dir + "V.xml", "<TKSProjConfig><Connect_74>A\\" + Server.Instance + "</Connect_74><Database_74>Old</Database_74>" +
+				"<Connect_83>B\\" + Server.Instance + "</Connect_83><Database_83>New</Database_83><Database_84>Half</Database_84></TKSProjConfig>");
 			string server = null, version = null;
 			Assert.Equal("New", FileSystemAccessor.GetSrcDatabaseInfo(Project.Win(dir), "V", ref server, ref version));
 			Assert.Equal("83", version);
-			Assert.Equal("B\\SMTKingdom", server);
+			Assert.Equal("B\\" + Server.Instance, server);
 		}
 
 		[Fact]
@@ -215,7 +215,7 @@ namespace CopyProject_CS.Tests
 		public void SourceServerNotRunningIsReported()
 		{
 			Project p = new Project("Down");
-			File.WriteAllText(p.Folder + p.Name + ".xml", "<TKSProjConfig><Connect_84>absent-host\\SMTKingdom</Connect_84><Database_84>X</Database_84></TKSProjConfig>");
+			File.WriteAllText(p.Folder + p.Name + ".xml", "<TKSProjConfig><Connect_84>absent-host\\" + Server.Instance + "</Connect_84><Database_84>X</Database_84></TKSProjConfig>");
 			string dst = Project.Win(Project.Dir("down-" + p.Name));
 			MainForm form = NewForm();
 			form.dstComputerName_SqlExpServer = Server.Computer;

@@ -18,7 +18,7 @@ namespace SqlExpress
 		readonly TcpClient client;
 		readonly Stream stream;
 		readonly Catalog catalog;
-		readonly string instance;
+		string instance;
 		int packetSize = 4096;
 		string database = "master";
 
@@ -167,6 +167,8 @@ namespace SqlExpress
 			Func<int, string> field = at => Encoding.Unicode.GetString(login, BitConverter.ToUInt16(login, at), BitConverter.ToUInt16(login, at + 2) * 2);
 			int requested = BitConverter.ToInt32(login, 8);
 			string user = field(40);
+			if (instance == null)
+				instance = field(52);
 			string requestedDatabase = field(68);
 			if (requestedDatabase.Length > 0)
 			{

@@ -1,6 +1,7 @@
 // Stand-in for a SQL Server Express named instance, reached by System.Data.SqlClient: the SQL
 // Server Browser on UDP 1434 and TDS 7.4 on a TCP port, both on 127.0.0.1 only. Any login is
-// accepted (there is no sign-in here); no encryption.
+// accepted (there is no sign-in here); no encryption. It answers for the instance name a client
+// asks for, or only for the instance name given.
 // Usage: SqlExpress.exe <data folder> [instance name] [TCP port]
 using System;
 using System.Collections.Generic;
@@ -23,7 +24,7 @@ namespace SqlExpress
 				Environment.Exit(2);
 			}
 			Catalog catalog = new Catalog(args[0]);
-			string instance = args.Length > 1 ? args[1] : "SMTKINGDOM";
+			string instance = args.Length > 1 ? args[1] : null;
 			TcpListener listener = new TcpListener(IPAddress.Loopback, args.Length > 2 ? int.Parse(args[2]) : 0);
 			listener.Start();
 			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -32,7 +33,7 @@ namespace SqlExpress
 			Thread browserThread = new Thread(() => Browse(browser, instance, port));
 			browserThread.IsBackground = true;
 			browserThread.Start();
-			Console.WriteLine("{0} listening on 127.0.0.1:{1}, data in {2}", instance, port, Path.GetFullPath(args[0]));
+			Console.WriteLine("{0} listening on 127.0.0.1:{1}, data in {2}", instance ?? "Instance", port, Path.GetFullPath(args[0]));
 
 			while (true)
 			{
@@ -63,9 +64,9 @@ namespace SqlExpress
 				if (request.Length < 1 || request[0] != 0x04)
 					continue;
 				string name = Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0');
-				if (string.Compare(name, instance, true) != 0)
+				if (instance != null && string.Compare(name, instance, true) != 0)
 					continue;
-				byte[] text = Encoding.ASCII.GetBytes("ServerName;" + Environment.MachineName + ";InstanceName;" + instance +
+				byte[] text = Encoding.ASCII.GetBytes("ServerName;" + Environment.MachineName + ";InstanceName;" + (instance ?? name) +
 					";IsClustered;No;Version;15.0.2000.5;tcp;" + port + ";;");
 				byte[] response = new byte[3 + text.Length];
 				response[0] = 0x05;
