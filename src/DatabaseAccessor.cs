@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -19,7 +20,8 @@ namespace CopyProject_CS
 		#region constants
 		const string CALLEMEXSqlInstanceName = "SMTKINGDOM";
 		const string sqlExpressUsername = @"SMTKINGDOM";
-		const string sqlExpressPassword = "<sql-password>";
+		// The login's password is a setting of CopyProject_CS.dll.config, so it can change without a rebuild.
+		static readonly string sqlExpressPassword = ConfigurationManager.OpenExeConfiguration(typeof(DatabaseAccessor).Assembly.Location).AppSettings.Settings["sqlExpressPassword"].Value;
 		#endregion
 
 		public DatabaseAccessor()
@@ -285,7 +287,7 @@ namespace CopyProject_CS
 				string strCmd = "select locked from dbo.t_project";
 				SqlCommand cmd = new SqlCommand(strCmd, conn);
 				// ExecuteScalar reads only the first column of the first row.
-				string status = (string)cmd.ExecuteScalar();
+				string status = Convert.ToString(cmd.ExecuteScalar());
 				// 'Y' means locked
 				if (status.ToUpper() == "N")
 				{

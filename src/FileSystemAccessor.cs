@@ -63,7 +63,7 @@ namespace CopyProject_CS
             public string lpUniversalName;
         }
 
-        [DllImport("mpr.dll")]
+        [DllImport("mpr.dll", CharSet = CharSet.Auto)]
         static extern int WNetGetUniversalName(string lpLocalPath, Int32 dwInfoLevel,
             ref UNIVERSAL_NAME_INFO lpBuffer, ref Int32 lpBufferSize);
 
@@ -154,7 +154,8 @@ namespace CopyProject_CS
         {
             lockFile = path + ".~lk";
             // FileShare.ReadWrite lets other processes open the file. Only the byte-range Lock
-            // below excludes them, and it throws if another holder already has the lock.
+            // below excludes them, and it throws, after closing the stream, if another holder
+            // already has the lock.
             fileStream = new FileStream(lockFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
             try
             {
@@ -165,6 +166,7 @@ namespace CopyProject_CS
             {
                 Console.WriteLine(error.GetType().Name + ": " +
                     "The specified part of file is already locked.");
+                fileStream.Close();
                 throw error;
             }
         }
@@ -626,8 +628,9 @@ namespace CopyProject_CS
                 xmlDoc.Load(xmlFileName);
                 // SelectSingleNode returns null for an absent node, and the resulting
                 // NullReferenceException is caught below as "this version is not present".
-                dbFileName = xmlDoc.SelectSingleNode(db_entry).Value;
+                string dbEntryValue = xmlDoc.SelectSingleNode(db_entry).Value;
                 connectedServer = xmlDoc.SelectSingleNode(con_entry).Value;
+                dbFileName = dbEntryValue;
             }
             catch (Exception error)
             {
@@ -859,8 +862,8 @@ namespace CopyProject_CS
             try
             {
                 // 打开两个文件。
-                fs1 = new System.IO.FileStream(file1, System.IO.FileMode.Open);
-                fs2 = new System.IO.FileStream(file2, System.IO.FileMode.Open);
+                fs1 = new System.IO.FileStream(file1, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                fs2 = new System.IO.FileStream(file2, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 // 判断两个文件长度是否相同。
                 if (fs1.Length != fs2.Length)
                 {

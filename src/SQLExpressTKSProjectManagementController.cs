@@ -1271,6 +1271,7 @@ namespace CopyProject_CS
                 Console.WriteLine(ex.ToString());
                 m_form.ExSave = new ApplicationException(messageString, ex);
                 m_form.Invoke(m_form.m_OperationFailure);
+                m_form.Invoke(m_form.m_CloseWindow);
                 return;
             }
             catch (Exception ex)
@@ -1278,6 +1279,7 @@ namespace CopyProject_CS
                 Console.WriteLine(ex.ToString());
                 m_form.ExSave = new ApplicationException(messageString, ex);
                 m_form.Invoke(m_form.m_OperationFailure);
+                m_form.Invoke(m_form.m_CloseWindow);
                 return;
             }
 
@@ -1841,12 +1843,12 @@ namespace CopyProject_CS
                         // server-hosted databases are dropped before the folder is removed.
                         dbAccessor.DeleteDatabase(this.srcComputerName_SqlExpServer, this.srcDatabaseName);
                     }
-                    // Any exception from the drop or the delete is caught and discarded, so the
-                    // caller receives no result.
+                    // An exception from the drop or the delete reaches the caller.
                     FileSystemAccessor.DeleteDirectory(srcTKSProjectDirectory, false);                    
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
         }
 

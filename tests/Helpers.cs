@@ -266,6 +266,17 @@ namespace CopyProject_CS.Tests
 		}
 
 		/// <summary>
+		/// Makes a file unwritable even for root (chattr +i), or writable again.
+		/// </summary>
+		public static void Immutable(string file, bool on)
+		{
+			System.Diagnostics.Process chattr = System.Diagnostics.Process.Start("chattr", (on ? "+i \"" : "-i \"") + file + "\"");
+			chattr.WaitForExit();
+			if (chattr.ExitCode != 0)
+				throw new IOException("chattr failed on " + file);
+		}
+
+		/// <summary>
 		/// A path in the Windows form the tool takes, e.g. \tmp\x\Alpha\.
 		/// </summary>
 		public static string Win(string path)

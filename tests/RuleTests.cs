@@ -136,7 +136,16 @@ namespace CopyProject_CS.Tests
 			SQLExpressTKSProjectManagementController.specialFileList.Clear();
 			SQLExpressTKSProjectManagementController.specialFileList.AddRange(new[] { "P.xml", "databaseinfo.xml" });
 
-			new FileSystemAccessor(NewForm()).FileCopyVerification(Project.Win(src), Project.Win(dst));
+			// A read-only source file is compared too.
+			Project.Immutable(src + "same.txt", true);
+			try
+			{
+				new FileSystemAccessor(NewForm()).FileCopyVerification(Project.Win(src), Project.Win(dst));
+			}
+			finally
+			{
+				Project.Immutable(src + "same.txt", false);
+			}
 			List<string> corrupt = SQLExpressTKSProjectManagementController.corruptFileList.ConvertAll(f => Path.GetFileName(f.Replace('\\', '/')));
 			corrupt.Sort(StringComparer.Ordinal);
 			Assert.Equal(new[] { "changed.txt", "gone.txt" }, corrupt);
