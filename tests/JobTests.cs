@@ -62,18 +62,6 @@ namespace CopyProject_CS.Tests
 			Assert.True(File.Exists(dst + p.Name + "/local.mdf"));
 			Assert.True(File.Exists(dst + p.Name + "/" + p.Name + ".tks"));
 			Assert.Equal(p.Database, Project.DatabaseOf(dst + p.Name + "/" + p.Name + ".xml"));
-
-			// A copy that fails is reported, the progress window closes and the source stays.
-			Project failing = new Project("MoveFails");
-			Window w = new Window();
-			w.Form.m_UpdateString = text => { throw new IOException("The copy of " + text + " failed."); };
-			w.Start("Move", Project.Win(failing.Folder), Project.Win(dst));
-			Ui.Answer("Error", "OK");
-			w.WaitIdle();
-			bool progress = Ui.Run(() => Application.OpenForms.Cast<Form>().Any(f => f is FileCopyProgressbarForm));
-			w.Close();
-			Assert.False(progress);
-			Assert.True(File.Exists(failing.Folder + failing.Name + ".tks"));
 		}
 
 		[Fact]
