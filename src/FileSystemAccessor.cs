@@ -77,7 +77,6 @@ namespace CopyProject_CS
         /// </summary>
         public string GetUNCPath(string mappedDrive)
         {
-            string returnValue = null;
             UNIVERSAL_NAME_INFO ui = new UNIVERSAL_NAME_INFO();
 
             int apicall = 0;
@@ -85,7 +84,7 @@ namespace CopyProject_CS
 
             // The first call passes only the bare struct. When the name does not fit, the API
             // returns ERROR_MORE_DATA and sets size to the buffer length it needs.
-            apicall = WNetGetUniversalName(mappedDrive, 1, ref ui, ref size);
+            apicall = WNetGetUniversalName(mappedDrive, UNIVERSAL_NAME_INFO_LEVEL, ref ui, ref size);
             if (ERROR_MORE_DATA == apicall)
             {
                 //Allocate memory where the structure is to be copied to
@@ -95,11 +94,11 @@ namespace CopyProject_CS
                 {
                     // Second attempt with a buffer of the reported size. The struct is read back
                     // only when this call succeeds.
-                    apicall = WNetGetUniversalName(mappedDrive, 1, ptr, ref size);
+                    apicall = WNetGetUniversalName(mappedDrive, UNIVERSAL_NAME_INFO_LEVEL, ptr, ref size);
 
                     //Read the UNC from the API output as a 
                     //structure allocated from the pointer
-                    if (apicall == 0)
+                    if (apicall == NO_ERROR)
                     {
                         ui = (UNIVERSAL_NAME_INFO)Marshal.PtrToStructure(ptr, typeof(UNIVERSAL_NAME_INFO));
                     }
@@ -121,7 +120,7 @@ namespace CopyProject_CS
                 // Fail
                    break;
             }
-            return returnValue;
+            return null;
         }
         #endregion
 
