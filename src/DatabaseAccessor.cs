@@ -53,7 +53,7 @@ namespace CopyProject_CS
 		/// form a database name. Other characters pass through unchanged, e.g. "Gulf-2 (v1).x"
 		/// becomes "Gulf_2__v1__x".
 		/// </summary>
-		private string ReplaceUnhandleChars(string strDbName) // change all the chars in the database name
+		private string ReplaceUnhandledChars(string strDbName) // change all the chars in the database name
 		{
 			string tmpStr = strDbName;
 
@@ -103,7 +103,7 @@ namespace CopyProject_CS
 		{
 			Server server;
 			int count = 1;
-			string newProjectName = ReplaceUnhandleChars(projectName);
+			string newProjectName = ReplaceUnhandledChars(projectName);
 			// A leading digit gets a "D" prefix, so the name does not start with a digit.
 			if (char.IsDigit(newProjectName[0]))
 				newProjectName = "D" + newProjectName;
@@ -403,11 +403,11 @@ namespace CopyProject_CS
 		}
 
 		/// <summary>
-		/// SMO backup of srcDatabaseName to &lt;dir&gt;\&lt;dstDatabasename&gt;.bak. A null
+		/// SMO backup of srcDatabaseName to &lt;dir&gt;\&lt;dstDatabaseName&gt;.bak. A null
 		/// directory means the instance's default backup directory. backupFile is set before the
 		/// backup runs, so the caller has the path even if SqlBackup throws.
 		/// </summary>
-		public static void BackupDatabase(string computerName, string directory, string srcDatabaseName, string dstDatabasename, ref string backupFile)
+		public static void BackupDatabase(string computerName, string directory, string srcDatabaseName, string dstDatabaseName, ref string backupFile)
 		{
 			Server server;
 			if (!ConnectSqlExpressServer(computerName, out server))
@@ -426,7 +426,7 @@ namespace CopyProject_CS
 				backupDir = directory;
 			}
 
-			backupFile = Path.Combine(backupDir, dstDatabasename + ".bak");
+			backupFile = Path.Combine(backupDir, dstDatabaseName + ".bak");
 
 			Backup bk = new Backup();
 			bk.Action = BackupActionType.Database;
@@ -724,19 +724,18 @@ namespace CopyProject_CS
 			int maxSuffix = 0;
 			int n;
 			string _remainingTail;
-			string fileName = databaseName;
 
 			foreach (Database db in server.Databases)
 			{
 				if (_srcLen <= db.Name.Length)
 				{
 					_headSub = db.Name.Substring(0, _srcLen);
-					if (0 == String.Compare(_headSub.ToLower(), fileName.ToLower(), true))
+					if (0 == String.Compare(_headSub.ToLower(), databaseName.ToLower(), true))
 						if (_srcLen == db.Name.Length)
 						{
 							rtnVal = true;
 						}
-					if (0 == String.Compare(_headSub.ToLower(), fileName.ToLower(), true) && _srcLen < db.Name.Length)
+					if (0 == String.Compare(_headSub.ToLower(), databaseName.ToLower(), true) && _srcLen < db.Name.Length)
 					{
 						_tailSub = db.Name.Substring(_srcLen);
 						if (_tailSub.Substring(0, 1) == "_")

@@ -13,7 +13,7 @@ namespace CopyProject_CS
 	{
 		#region memeber variables
 
-		private MainForm ParentWForm;
+		private MainForm mainForm;
 
 		/// <summary>
 		/// Required designer variable.
@@ -26,11 +26,11 @@ namespace CopyProject_CS
 
 
 		#region constructors
-		public FileCopyProgressbarForm(MainForm Parent)
+		public FileCopyProgressbarForm(MainForm mainForm)
 		{
 			// Hides the title-bar buttons, leaving Abort as the on-form way to stop.
 			this.ControlBox = false;
-			this.ParentWForm = Parent;
+			this.mainForm = mainForm;
 			InitializeComponent();
 		}
 
@@ -55,14 +55,14 @@ namespace CopyProject_CS
 		{
 			if (BreakController.BreakSign == false)
 			{
-				if (ParentWForm.OperationFailed == false)
+				if (mainForm.OperationFailed == false)
 				{
-					ParentWForm.DisplaySummary();
+					mainForm.DisplaySummary();
 				}
 			}
 			else
 			{
-				ParentWForm.ActivateButtons();
+				mainForm.ActivateButtons();
 			}
 
 			BreakController.BreakSign = false;

@@ -597,18 +597,18 @@ namespace CopyProject_CS
         {
             string tksProjectPathName = tksProjectPath + tksProjectName + ".xml";
             XmlDocument xmlDoc = new XmlDocument();
-            string databseFileName = null;
+            string databaseFileName = null;
             connectedServer = null;
             InitVersionMap();
             for(int i=0;i<versionList.Length;i++)
             {
-                if (LoadTKSEntryInfo(xmlDoc, tksProjectPathName, ref databseFileName, ref connectedServer,versionMap[versionList[i]]))
+                if (LoadTKSEntryInfo(xmlDoc, tksProjectPathName, ref databaseFileName, ref connectedServer,versionMap[versionList[i]]))
                 {
                     version = versionList[i];
                     break;
                 }
             }
-            return databseFileName;
+            return databaseFileName;
         }
 
         private static bool LoadTKSEntryInfo(XmlDocument xmlDoc, string xmlFileName,
@@ -969,7 +969,7 @@ namespace CopyProject_CS
         /// Appends a postfix chosen by operation type, then a timestamp. "hh" is a 12-hour clock,
         /// so "tt" (AM/PM) is what keeps morning and evening names distinct.
         /// </summary>
-        public static void SetFolderName(string fName, ref string nName,
+        public static void SetFolderName(string folderName, ref string newFolderName,
             SQLExpressTKSProjectManagementController.OperationType opType)
         {
             string postFix = null;
@@ -987,7 +987,7 @@ namespace CopyProject_CS
                     postFix = string.Empty;
                     break;
             }
-            nName = fName + postFix + DateTime.Now.ToString("yyyyMMdd_hhmmss_tt");
+            newFolderName = folderName + postFix + DateTime.Now.ToString("yyyyMMdd_hhmmss_tt");
         }
 
         public static void CreateFolder(string directory)
@@ -1062,27 +1062,27 @@ namespace CopyProject_CS
             string dbInfoFilePathName = directory + "databaseinfo.xml";
             XmlDocument xdoc = new XmlDocument();
 
-            XmlElement runner = xdoc.CreateElement("DatabaseInformation");
-            xdoc.AppendChild(runner);
+            XmlElement databaseInformationEle = xdoc.CreateElement("DatabaseInformation");
+            xdoc.AppendChild(databaseInformationEle);
             XmlElement databaseFilePathEle = xdoc.CreateElement("DatabaseFilePath");
             XmlText xmlText = xdoc.CreateTextNode(databaseFilePath);
             databaseFilePathEle.AppendChild(xmlText);
-            runner.AppendChild(databaseFilePathEle);
+            databaseInformationEle.AppendChild(databaseFilePathEle);
 
             XmlElement databaseNameEle = xdoc.CreateElement("DatabaseFileName");
             xmlText = xdoc.CreateTextNode(databaseName);
             databaseNameEle.AppendChild(xmlText);
-            runner.AppendChild(databaseNameEle);
+            databaseInformationEle.AppendChild(databaseNameEle);
 
             XmlElement databaseLogEle = xdoc.CreateElement("DatabaseLogFileName");
             xmlText = xdoc.CreateTextNode(logName);
             databaseLogEle.AppendChild(xmlText);
-            runner.AppendChild(databaseLogEle);
+            databaseInformationEle.AppendChild(databaseLogEle);
 
             XmlElement databaseBackupEle = xdoc.CreateElement("DatabaseBackupFileName");
             xmlText = xdoc.CreateTextNode(backupFileName);
             databaseBackupEle.AppendChild(xmlText);
-            runner.AppendChild(databaseBackupEle);
+            databaseInformationEle.AppendChild(databaseBackupEle);
 
             try
             {

@@ -356,8 +356,8 @@ namespace CopyProject_CS
             // database is missing.
             this.srcDatabaseFilesDir = DatabaseAccessor.GetDatabaseInstallationDirectory(srcComputerName_SqlExpServer);
 
-            string mdfFile;
-            if (DatabaseAccessor.CheckSourceDatabase(srcComputerName_SqlExpServer, this.srcDatabaseName, out mdfFile))
+            string databaseName;
+            if (DatabaseAccessor.CheckSourceDatabase(srcComputerName_SqlExpServer, this.srcDatabaseName, out databaseName))
             {
                 errReport.result = true;
                 set["SourceDBExists"] = errReport;
@@ -1727,13 +1727,13 @@ namespace CopyProject_CS
         #endregion
 
         #region Public Methods
-        public void ProcessCopy(string folderName, bool bV)
+        public void ProcessCopy(string folderName, bool verify)
         {
             // The project stays locked from here until StartCopy's finally block, or until the
             // catch below if the synchronous setup fails.
             fsAccessor.LockTKSProject(this.srcTKSProjectDirectory + this.tksProjectName);
 
-            SynchronizationController.FileCopyVerification = bV;
+            SynchronizationController.FileCopyVerification = verify;
 
             //-----
             //Set Directories
@@ -1767,9 +1767,9 @@ namespace CopyProject_CS
             CreateCopyThread();                
         }
 
-        public void ProcessMove(string folderName, bool bV)
+        public void ProcessMove(string folderName, bool verify)
         {
-            SynchronizationController.FileCopyVerification = bV;
+            SynchronizationController.FileCopyVerification = verify;
 
             //-----
             //Set Directories
@@ -1794,18 +1794,18 @@ namespace CopyProject_CS
             CreateMoveThread();
         }
 
-        public void ProcessArchive(string folderName, bool bV)
+        public void ProcessArchive(string folderName, bool verify)
         {
             CreateArchiveThread();
         }
 
-        public void ProcessBackup(string folderName, bool bV, OperationType opType)
+        public void ProcessBackup(string folderName, bool verify, OperationType opType)
         {
             string backupFile = null;
 
             string resultFolderName = null;
 
-            SynchronizationController.FileCopyVerification = bV;
+            SynchronizationController.FileCopyVerification = verify;
 
             string srcFolderAboveName = srcTKSProjectDirectory.Substring(0, srcTKSProjectDirectory.Length - 1);
             int index = srcFolderAboveName.LastIndexOf(@"\");
@@ -1864,9 +1864,9 @@ namespace CopyProject_CS
             CreateAttachDBThread();
         }
 
-        public void ProcessRestore(string folderName, bool bV)
+        public void ProcessRestore(string folderName, bool verify)
         {
-            SynchronizationController.FileCopyVerification = bV;
+            SynchronizationController.FileCopyVerification = verify;
 
             //-----
             //Set Directories
@@ -1885,9 +1885,9 @@ namespace CopyProject_CS
             CreateRestoreThread();
         }
 
-        public void SetCopyVerification(bool bl)
+        public void SetCopyVerification(bool verify)
         {
-            SynchronizationController.FileCopyVerification = bl;
+            SynchronizationController.FileCopyVerification = verify;
         }
 
         #endregion
@@ -1895,15 +1895,15 @@ namespace CopyProject_CS
         #region Backup Part
 
         /// <summary>
-        /// The caller's srcDatabaseName and dstDatabasename parameters are separate from the
-        /// controller fields of similar name.
+        /// The srcDatabaseName and dstDatabaseName parameters are separate from the controller
+        /// fields of the same name.
         /// </summary>
-        void BackupDatabase(string computerName, string directory, string srcDatabaseName, string dstDatabasename, ref string backupFile)
+        void BackupDatabase(string computerName, string directory, string srcDatabaseName, string dstDatabaseName, ref string backupFile)
         {
             // Always grant the process SQL Express is running under access to the archive directory
             // The permissions are removed after the backup operation
             FileSystemAccessor.AddFileSecurity(directory, @"NT AUTHORITY\NETWORK SERVICE", FileSystemRights.WriteData, AccessControlType.Allow);
-            DatabaseAccessor.BackupDatabase(computerName, directory, srcDatabaseName, dstDatabasename, ref backupFile);
+            DatabaseAccessor.BackupDatabase(computerName, directory, srcDatabaseName, dstDatabaseName, ref backupFile);
             FileSystemAccessor.RemoveFileSecurity(directory, @"NT AUTHORITY\NETWORK SERVICE", FileSystemRights.WriteData, AccessControlType.Allow);
         }
 
