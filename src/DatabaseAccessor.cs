@@ -412,8 +412,7 @@ namespace CopyProject_CS
 			Server server;
 			if (!ConnectSqlExpressServer(computerName, out server))
 			{
-				ApplicationException exc = new ApplicationException("Unable to connect to SQL Server Express instance.");
-				throw exc;
+				throw new ApplicationException("Unable to connect to SQL Server Express instance.");
 			}
 
 			string backupDir = null;

@@ -316,8 +316,7 @@ namespace CopyProject_CS
         /// </summary>
         public static void DeleteFile(string path, bool ignoreErrors)
         {
-            bool ifIgnoreErrors = ignoreErrors;
-            if (ifIgnoreErrors == false)
+            if (ignoreErrors == false)
             {
                 if (File.Exists(path))
                 {
@@ -326,7 +325,7 @@ namespace CopyProject_CS
             }
             else
             {
-                if (ifIgnoreErrors == true)
+                if (ignoreErrors == true)
                 {
                     try
                     {
@@ -347,8 +346,7 @@ namespace CopyProject_CS
         /// </summary>
         public static void DeleteDirectory(string dir, bool ignoreErrors)
         {
-            bool ifIgnoreErrors = ignoreErrors;
-            if (ifIgnoreErrors == false)
+            if (ignoreErrors == false)
             {
                 if (Directory.Exists(dir))
                 {
@@ -357,7 +355,7 @@ namespace CopyProject_CS
             }
             else
             {
-                if (ifIgnoreErrors == true)
+                if (ignoreErrors == true)
                 {
                     try
                     {

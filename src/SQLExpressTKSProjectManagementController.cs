@@ -1093,8 +1093,7 @@ namespace CopyProject_CS
                     if (!m_form.IsSourceSqlExpressServerLocal && (String.Compare(srcTKSProjectDirectory.Substring(0, 2), "\\\\") != 0))
                     {
                         string msg = "The SQL Server Express instance for this project is remote.  You must specify a UNC share path to the project.";
-                        ApplicationException appEx = new ApplicationException(msg);
-                        throw appEx;
+                        throw new ApplicationException(msg);
                     }
 
                     try
@@ -1109,8 +1108,7 @@ namespace CopyProject_CS
                     {
                         FileSystemAccessor.DeleteFile(backupFile, true);
                         string msg = "SQL Server Express cannot create a backup in the target directory.  Verify that you can grant permissions to NETWORK SERVICE (SQL Server Express) to access the target directory or change the destination to a local directory.";
-                        ApplicationException appEx = new ApplicationException(msg, ex);
-                        throw appEx;
+                        throw new ApplicationException(msg, ex);
                     }
                     FileSystemAccessor.DeleteFile(backupFile, true);
                     break;
@@ -1123,8 +1121,7 @@ namespace CopyProject_CS
                         if (!m_form.IsSourceSqlExpressServerLocal && (String.Compare(dstTKSProjectAboveDirectory.Substring(0, 2), "\\\\") != 0))
                         {
                             string msg = "The SQL Server Express instance for this project is remote.  You must either specify a UNC share for the destination or run this utility on the machine " + this.srcComputerName_SqlExpServer;
-                            ApplicationException appEx = new ApplicationException(msg);
-                            throw appEx;
+                            throw new ApplicationException(msg);
                         }
 
                         try
@@ -1140,8 +1137,7 @@ namespace CopyProject_CS
                         {
                             FileSystemAccessor.DeleteDirectory(tmpDirectory, true);
                             string msg = "The application encountered a problem while testing the creation of destination directory.  You may not have adequate permissions.";
-                            ApplicationException appEx = new ApplicationException(msg, ex);
-                            throw appEx;
+                            throw new ApplicationException(msg, ex);
                         }
 
                         try
@@ -1153,8 +1149,7 @@ namespace CopyProject_CS
                         {
                             FileSystemAccessor.DeleteFile(backupFile, true);
                             string msg = "SQL Server Express cannot create a backup in the target directory.  Verify that you can grant permissions to NETWORK SERVICE (SQL Server Express) to access the target directory or change the destination to a local directory.";
-                            ApplicationException appEx = new ApplicationException(msg, ex);
-                            throw appEx;
+                            throw new ApplicationException(msg, ex);
                         }
 
                         FileSystemAccessor.DeleteFile(backupFile, true);
@@ -1173,8 +1168,7 @@ namespace CopyProject_CS
                     if (String.Compare(m_form.dstComputerName_SqlExpServer, this.srcComputerName_Proj, true) != 0 && (String.Compare(srcTKSProjectDirectory.Substring(0, 2), "\\\\") != 0))
                     {
                         string msg = "The destination SQL Server Express instance is remote from the portable project.\nDo one of the following:  \n·         Move the source portable project folder to the SQL Server Express instance machine OR \n·         Share the source project folder to \u2018Everyone, and grant \u2018Everyone\u2019 read permissions";
-                        ApplicationException appEx = new ApplicationException(msg);
-                        throw appEx;
+                        throw new ApplicationException(msg);
                     }
                     
                     try
@@ -1188,8 +1182,7 @@ namespace CopyProject_CS
                     {
                         FileSystemAccessor.DeleteDirectory(tmpDirectory, true);
                         string msg = "The application encountered a problem while testing the creation of destination directory.  Please ensure you have adequate write permissions.";
-                        ApplicationException appEx = new ApplicationException(msg, ex);
-                        throw appEx;
+                        throw new ApplicationException(msg, ex);
                     }
                     finally
                     {
@@ -1213,8 +1206,7 @@ namespace CopyProject_CS
                     catch (Exception ex)
                     {
                         string msg = "The application encountered a problem while checking the database backup file.  You most likely need a public share on the source project folder.";
-                        ApplicationException appEx = new ApplicationException(msg, ex);
-                        throw appEx;
+                        throw new ApplicationException(msg, ex);
                     }
                     break;
 
@@ -1997,8 +1989,8 @@ namespace CopyProject_CS
             PROJECT_ATTACH = 8
         }
 
-        private OperationType archive = SQLExpressTKSProjectManagementController.OperationType.PROJECT_ARCHIVE;
-        private OperationType copy = SQLExpressTKSProjectManagementController.OperationType.PROJECT_COPY;
+        private OperationType archive = OperationType.PROJECT_ARCHIVE;
+        private OperationType copy = OperationType.PROJECT_COPY;
 
         #endregion
 
