@@ -851,28 +851,28 @@ namespace CopyProject_CS
             int file1byte, file2byte;
             System.IO.FileStream fs1 = null, fs2 = null;
 
-            // 判断是否为同一文件
+            // Check whether both paths name the same file.
             if (file1 == file2)
             {
                 return true;
             }
             try
             {
-                // 打开两个文件。
+                // Open both files.
                 fs1 = new System.IO.FileStream(file1, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 fs2 = new System.IO.FileStream(file2, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                // 判断两个文件长度是否相同。
+                // Compare the two files' lengths.
                 if (fs1.Length != fs2.Length)
                 {
-                    // 文件长度不等，则两个文件必定不同。
+                    // Files of different lengths must differ.
                     fs1.Close();
                     fs2.Close();
                     return false;
                 }
-                // 逐一读取两个文件中的每个字节并进行比较。
+                // Read and compare the two files byte by byte.
                 do
                 {
-                    // 分别读取两个文件中的字节。
+                    // Read one byte from each file.
                     file1byte = fs1.ReadByte();
                     file2byte = fs2.ReadByte();
                 }
@@ -880,7 +880,7 @@ namespace CopyProject_CS
             }
             finally
             {
-                // 确保关闭文件句柄。
+                // Make sure both file handles are closed.
                 if (fs1 != null) fs1.Close();
                 if (fs2 != null) fs2.Close();
             }
